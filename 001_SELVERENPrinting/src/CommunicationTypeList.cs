@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HM.Devices.DeviceProperties;
+using ELBELIA.Devices.DeviceProperties;
 
 namespace SELVEREN.Printing
 {

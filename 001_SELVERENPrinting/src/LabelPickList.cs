@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using HM.Devices.DeviceProperties;
+using ELBELIA.Devices.DeviceProperties;
 
 namespace SELVEREN.Printing
 {

@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices;
