@@ -24,7 +24,7 @@ namespace SELVEREN.Printing.Tests
 			return Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: run the README's test command.");
 		}
 
-		private static string TempFolder()
+		internal static string TempFolder()
 		{
 			var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);

@@ -20,6 +20,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static SELVEREN.Printing.Tests.LibraryTests;
 
 namespace ELBELIA.Melbevo.Attachments.Tests
 {
@@ -33,13 +34,6 @@ namespace ELBELIA.Melbevo.Attachments.Tests
 
         private static readonly DataPosition Plot1 = new DataPosition { Range = 1, Row = 1, Id1 = "101", Id2 = "Alpha", Id3 = "1" };
         private static readonly DataPosition Plot2 = new DataPosition { Range = 1, Row = 2, Id1 = "102", Id2 = "Bravo", Id3 = "2" };
-
-        private static string TempFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
 
         /// <summary>A plug-in folder with the shipped sample labels, and an empty configuration folder.</summary>
         private static (string PluginRoot, string ConfigurationRoot) Folders()

@@ -30,10 +30,7 @@ namespace ELBELIA.Alta
 
         protected SettingsContentProviderBase(IAsyncDispatcher dispatcher)
         {
-            Dispatcher = dispatcher;
         }
-
-        protected IAsyncDispatcher Dispatcher { get; }
 
         public object GetContent(string name)
         {
@@ -116,7 +113,7 @@ namespace ELBELIA.Alta.Plugins
     public static class EnableableExtensions
     {
         /// <summary>
-        /// Disables an enabled plug-in, then disposes it when it is disposable.
+        /// Releases a plug-in: an enabled one is disabled.
         /// </summary>
         public static async Task TryDisposeAsync(this IEnableable enableable)
         {
@@ -124,8 +121,6 @@ namespace ELBELIA.Alta.Plugins
             {
                 await enableable.Disable();
             }
-
-            (enableable as IDisposable)?.Dispose();
         }
     }
 
