@@ -175,12 +175,13 @@ namespace SELVEREN.Printing.Tests
 			File.WriteAllText(Path.Combine(folder, "A.prn"), Zpl);
 			File.WriteAllText(Path.Combine(folder, "B.prn"), Zpl);
 			var labels = new LabelPickList(folder);
-			Assert.Equal(labels.PickListValues[1], labels.GetValueFromInt(1));
+			Assert.Equal(labels.PickListValues[0], labels.GetValueFromInt(0));
 			Assert.Equal(string.Empty, labels.GetValueFromInt(2));
 			Assert.Equal("B", labels.GetValueFromString("B"));
 
 			var printers = new PrinterPickList();
-			Assert.Equal(printers.PickListValues[1], printers.GetValueFromInt(1));
+			Assert.Equal(printers.PickListValues[0], printers.GetValueFromInt(0));
+			Assert.Equal(string.Empty, printers.GetValueFromInt(printers.PickListValues.Count));
 		}
 	}
 }

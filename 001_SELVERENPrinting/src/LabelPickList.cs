@@ -47,9 +47,7 @@ namespace SELVEREN.Printing
 
 		public override object GetValueFromInt(int value)
 		{
-			// Index 0 is rejected along with out-of-range values, so the first label cannot be
-			// chosen by integer.
-			if (value > 0 && PickListValues.Count > value)
+			if (value >= 0 && PickListValues.Count > value)
 			{
 				return PickListValues[value];
 			}

@@ -33,9 +33,7 @@ namespace SELVEREN.Printing
 
 		public override object GetValueFromInt(int value)
 		{
-			// Index 0 is rejected as well as out-of-range values, so the first printer cannot be
-			// chosen by integer.
-			if (value > 0 && PickListValues.Count > value)
+			if (value >= 0 && PickListValues.Count > value)
 			{
 				return PickListValues[value];
 			}

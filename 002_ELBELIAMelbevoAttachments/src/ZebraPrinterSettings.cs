@@ -160,10 +160,7 @@ namespace ELBELIA.Melbevo.Attachments
             {
                 var hashCode = (PrinterName != null ? PrinterName.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (LabelTemplate != null ? LabelTemplate.GetHashCode() : 0);
-                // Combines with & rather than ^, so this step can clear bits of the earlier hash;
-                // equal objects still hash alike, since every field used is also compared in
-                // Equals.
-                hashCode = (hashCode * 397) & (PrintFromDataIdName != null ? PrintFromDataIdName.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (PrintFromDataIdName != null ? PrintFromDataIdName.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ CopiesPerPlot;
                 hashCode = (hashCode * 397) ^ PrePlotPrint.GetHashCode();
                 return hashCode;
