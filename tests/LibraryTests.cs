@@ -155,6 +155,9 @@ namespace SELVEREN.Printing.Tests
 			WaitFor(() => pickList.PickListValues.Count == 1);
 			Assert.Equal(new[] { "Bag" }, pickList.PickListValues);
 
+			File.WriteAllText(Path.Combine(folder, "Bag.txt"), Zpl);
+			Assert.Equal(new[] { "Bag" }, new LabelPickList(folder).PickListValues);
+
 			var noFolder = new LabelPickList();
 			Assert.Null(noFolder.PickListValues);
 			Assert.Equal(string.Empty, noFolder.GetLabelPath("Bag"));

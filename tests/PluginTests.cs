@@ -65,6 +65,7 @@ namespace ELBELIA.Melbevo.Attachments.Tests
                 await host.Creator.DestroyPlugin();
 
                 Assert.False(host.Attachment.IsEnabled);
+                Assert.NotSame(host.Attachment, await host.Creator.CreatePlugin(host.Configuration, host.Services));
             }
         }
 
@@ -116,6 +117,14 @@ namespace ELBELIA.Melbevo.Attachments.Tests
             using (var host = await Host.Start(pluginRoot, configurationRoot))
             {
                 Assert.Equal(4, host.Attachment.CopiesPerPlot);
+                await host.Attachment.Enable();
+                host.Attachment.SetSetting("CopiesPerPlot", 5, true);
+                await host.Attachment.SaveSettings();
+            }
+
+            using (var host = await Host.Start(pluginRoot, configurationRoot))
+            {
+                Assert.Equal(5, host.Attachment.CopiesPerPlot);
             }
         }
 
@@ -231,14 +240,14 @@ namespace ELBELIA.Melbevo.Attachments.Tests
                 host.Attachment.Extractor = host.Map;
                 host.Attachment.MapContext = new MapProjectContext { Name = "Field", SubMapContext = new SubMapContext { Name = "North" } };
                 var template = string.Join("\n", "^XA", "^FDELBELIA_weight^FS", "^FDELBELIA_moist^FS", "^FDELBELIA_testw^FS", "^FDID_id1^FS",
-                    "^FDID_nameid2^FS", "^FDID_mapname^FS", "^FDID_submapname^FS", "^FDID_variety^FS", "^FDID%O+id3/^FS", "^FD002^FS",
+                    "^FDID_nameid2^FS", "^FDID_mapname^FS", "^FDID_submapname^FS", "^FDID_variety^FS", "^FDID%O+id3/^FS", "^FO1002,50^FD002^FS",
                     "^FDTR_height^FS", "^FDTR_Missing^FS", "^FDLB_date^FS", "^FDXX_other^FS", "^XZ");
 
                 var label = await new FormattedLabel(host.Attachment, template).FormatLabel(Plot1, new IdentifierConfiguration { Id2DisplayName = "Variety" });
 
                 var date = DateTime.Now.ToString(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
                 Assert.Equal(string.Join("\n", "^XA", "^FD12.35 lb^FS", "^FD13.2%^FS", "^FD56.1 lb/bu^FS", "^FD101^FS",
-                    "^FDVariety^FS", "^FDField^FS", "^FDNorth^FS", "^FDAlpha^FS", "^FD1^FS", "^FDAlpha^FS",
+                    "^FDVariety^FS", "^FDField^FS", "^FDNorth^FS", "^FDAlpha^FS", "^FD1^FS", "^FO1002,50^FDAlpha^FS",
                     "^FD84^FS", "^FD^FS", "^FD" + date + "^FS", "^FD^FS", "^XZ"), label.RawZpl);
                 Assert.Equal(template, (await new FormattedLabel(null, template).FormatLabel(Plot1, null)).RawZpl);
             }
@@ -280,6 +289,8 @@ namespace ELBELIA.Melbevo.Attachments.Tests
             public readonly Navigator Navigator = new Navigator();
             public readonly PlotDataPersistenceNotifier Notifier = new PlotDataPersistenceNotifier();
             public ZebraPrinterAttachment Attachment;
+            public PluginConfiguration Configuration;
+            public IServiceProvider Services;
 
             public ISettingPanelProvider Panel => Registrar.GetServices<ISettingPanelProvider>().Single();
 
@@ -310,6 +321,7 @@ namespace ELBELIA.Melbevo.Attachments.Tests
                     FileSystem = new FileSystem(),
                 };
 
+                (host.Configuration, host.Services) = (configuration, services);
                 host.Attachment = (ZebraPrinterAttachment)await host.Creator.CreatePlugin(configuration, services);
                 host.Creator.RegisterServices(host.Registrar);
                 host.Attachment.WarningOccurred += (sender, e) => host.Warnings.Add(e.Message);

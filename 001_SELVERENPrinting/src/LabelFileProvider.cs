@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,7 +9,7 @@ namespace SELVEREN.Printing
 	/// Keeps a map from file name without extension to full path for every file in one folder, and
 	/// rebuilds it whenever a file is created or deleted.
 	/// </summary>
-	public class LabelFileProvider
+	public class LabelFileProvider : IDisposable
 	{
 		private const string _filter = "*.*";
 
@@ -38,7 +39,16 @@ namespace SELVEREN.Printing
 		/// <summary>
 		/// Returns a snapshot, so a caller's list does not change when the folder does.
 		/// </summary>
-		public IList<string> ExistingLabels => _labelFiles.Keys.ToList();
+		public IList<string> ExistingLabels
+		{
+			get
+			{
+				lock (_labelFiles)
+				{
+					return _labelFiles.Keys.ToList();
+				}
+			}
+		}
 
 		public string LabelsFolder => _fileSystemWatcher == null ? 
 			string.Empty : 
@@ -46,9 +56,12 @@ namespace SELVEREN.Printing
 
 		public	string GetLabelFilePath(string name)
 		{
-			if (_labelFiles.ContainsKey(name))
+			lock (_labelFiles)
 			{
-				return _labelFiles[name];
+				if (_labelFiles.ContainsKey(name))
+				{
+					return _labelFiles[name];
+				}
 			}
 
 			return null;
@@ -56,28 +69,31 @@ namespace SELVEREN.Printing
 
 		/// <summary>
 		/// Two files that differ only in extension, such as "a.zpl" and "a.txt", produce the same
-		/// key, and Add then throws.
+		/// key, and the one enumerated last is kept.
 		/// </summary>
 		private void EnumerateLabelFolder()
 		{
-			_labelFiles.Clear();
-
-			var labels = Directory.EnumerateFiles(_fileSystemWatcher.Path, _filter).ToList();
-
-			foreach (var label in labels)
+			lock (_labelFiles)
 			{
-				var filename = Path.GetFileNameWithoutExtension(label);
+				_labelFiles.Clear();
 
-				if (filename != null)
+				var labels = Directory.EnumerateFiles(_fileSystemWatcher.Path, _filter).ToList();
+
+				foreach (var label in labels)
 				{
-					_labelFiles.Add(filename, label);
+					var filename = Path.GetFileNameWithoutExtension(label);
+
+					if (filename != null)
+					{
+						_labelFiles[filename] = label;
+					}
 				}
 			}
 		}
 
 		/// <summary>
 		/// Watcher events arrive on a thread-pool thread and rebuild the same dictionary the pick
-		/// list reads, with no lock.
+		/// list reads, under the same lock as its readers.
 		/// </summary>
 		private void FileCreated(object sender, FileSystemEventArgs e)
 		{
@@ -88,5 +104,13 @@ namespace SELVEREN.Printing
         {
             EnumerateLabelFolder();
         }
+
+		/// <summary>
+		/// Stops watching the folder.
+		/// </summary>
+		public void Dispose()
+		{
+			_fileSystemWatcher.Dispose();
+		}
     }
 }

@@ -63,6 +63,7 @@ namespace SELVEREN.Printing
 		/// <param name="labelFolderPath">The folder where the provider enumerates for labels.</param>
 		public void UpdateLabelFolderPath(string labelFolderPath)
 		{
+			_labelFileProvider?.Dispose();
 			_labelFileProvider = new LabelFileProvider(labelFolderPath);
 		}
 	}

@@ -42,11 +42,14 @@ namespace SELVEREN.Printing
 				throw new JsPrinterException("Unable to read file.", e);
 			}
 
-			// An empty file leaves any earlier RawZpl in place, and the check below then judges
-			// that older content.
+			// An empty file clears any earlier RawZpl, so the check below rejects it.
 			if (!string.IsNullOrEmpty(zplData))
 			{
 				RawZpl = zplData;
+			}
+			else
+			{
+				RawZpl = null;
 			}
 
 			if (!ValidateIsZplFormatted())

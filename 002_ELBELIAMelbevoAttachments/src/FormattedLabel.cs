@@ -203,10 +203,10 @@ namespace ELBELIA.Melbevo.Attachments
                             replacement = string.Empty;
                             break;
                     }
-                    // Replaces the whole prefix+separator+name text wherever it occurs in the
-                    // label, not only inside the matched ^FD field, so identical text elsewhere
-                    // changes too; an unknown prefix or field still erases it.
-                    formattedZpl = formattedZpl.Replace(prefix + seperator + name, replacement);
+                    // Replaces the prefix+separator+name text only inside the matched ^FD field,
+                    // so identical text elsewhere in the label stays; an unknown prefix or field
+                    // still erases it.
+                    formattedZpl = formattedZpl.Replace(match.Value, match.Value.Replace(prefix + seperator + name, replacement));
                 }
             }
             return formattedZpl;

@@ -560,7 +560,8 @@ namespace ELBELIA.Melbevo.Attachments
                 if (configDir != null)
                 {
                     // The temporary file is written by StoreSettings while the device is disabled,
-                    // and it takes precedence over the main settings file when present.
+                    // and it takes precedence over the main settings file when present; a save
+                    // while enabled removes it.
                     var tempSavedSettingsPath = path.Combine(configDir, TemporarySettingsFileName);
                     if (file.Exists(tempSavedSettingsPath))
                     {
@@ -743,10 +744,13 @@ namespace ELBELIA.Melbevo.Attachments
             string filePath;
             // While the device is disabled, settings go to the temporary file so the main settings
             // file is left as it was; LoadStoredSettings prefers the temporary file when it
-            // exists.
+            // exists, so a save while enabled removes it.
             if (IsEnabled)
             {
                 filePath = Path.Combine(_configuration.ConfigurationRoot, SettingsDirName, SettingsFileName);
+                var temporaryFilePath = Path.Combine(_configuration.ConfigurationRoot, SettingsDirName, TemporarySettingsFileName);
+                if (File.Exists(temporaryFilePath))
+                    File.Delete(temporaryFilePath);
             }
             else
             {

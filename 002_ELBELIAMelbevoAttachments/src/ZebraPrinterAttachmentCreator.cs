@@ -42,9 +42,9 @@ namespace ELBELIA.Melbevo.Attachments
         {
             if (this._printer != null)
             {                
-                // Releases the attachment, but the field keeps the reference, so a later
-                // CreatePlugin returns the same disposed instance.
+                // Releases the attachment and forgets it, so a later CreatePlugin makes a new one.
                 await this._printer.TryDisposeAsync();
+                this._printer = null;
             }
         }
 
