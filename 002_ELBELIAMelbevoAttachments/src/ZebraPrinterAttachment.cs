@@ -742,19 +742,19 @@ namespace ELBELIA.Melbevo.Attachments
             Logger.LogInformation("Storing saved settings");
             var settings = new ZebraPrinterSettings(this);
             string filePath;
+            var temporaryFilePath = Path.Combine(_configuration.ConfigurationRoot, SettingsDirName, TemporarySettingsFileName);
             // While the device is disabled, settings go to the temporary file so the main settings
             // file is left as it was; LoadStoredSettings prefers the temporary file when it
             // exists, so a save while enabled removes it.
             if (IsEnabled)
             {
                 filePath = Path.Combine(_configuration.ConfigurationRoot, SettingsDirName, SettingsFileName);
-                var temporaryFilePath = Path.Combine(_configuration.ConfigurationRoot, SettingsDirName, TemporarySettingsFileName);
                 if (File.Exists(temporaryFilePath))
                     File.Delete(temporaryFilePath);
             }
             else
             {
-                filePath = Path.Combine(_configuration.ConfigurationRoot, SettingsDirName, TemporarySettingsFileName);
+                filePath = temporaryFilePath;
             }
 
             // The existing file is deleted first so Serialize always writes into a new file.
