@@ -37,10 +37,10 @@ namespace ELBELIA.Melbevo.Attachments
             string formattedZpl = RawZpl;
 
             // Replace prefix_name fields with trait, identifier and label values
-            Regex traitRemplate = new Regex(@"\^FD(.*)_(.*)\^FS", RegexOptions.Compiled);
+            Regex traitPattern = new Regex(@"\^FD(.*)_(.*)\^FS", RegexOptions.Compiled);
             // Matching runs on RawZpl, not formattedZpl, so each pass sees the untouched template;
             // its replacements are applied to formattedZpl so earlier substitutions are kept.
-            MatchCollection traitMatches = traitRemplate.Matches(RawZpl);
+            MatchCollection traitMatches = traitPattern.Matches(RawZpl);
             if (traitMatches.Count > 0)
             {
                 // The groups are greedy, so with several underscores the split falls at the last
@@ -49,16 +49,16 @@ namespace ELBELIA.Melbevo.Attachments
             }
 
             // Replace ID%O___ with identifier values
-            Regex idRemplate = new Regex(@"\^FD(.*)%O(.*)\^FS", RegexOptions.Compiled);
-            MatchCollection idMatches = idRemplate.Matches(RawZpl);
+            Regex idPattern = new Regex(@"\^FD(.*)%O(.*)\^FS", RegexOptions.Compiled);
+            MatchCollection idMatches = idPattern.Matches(RawZpl);
             if (idMatches.Count > 0)
             {
                 formattedZpl = await ReplaceMatchingText(idMatches, dataPosition, identifiers, "%O", formattedZpl);
             }
 
             // Replace \^FD(0+)([1-3])\d?\^FS with identifier values 1 to 3
-            Regex idOrdinalRemplate = new Regex(@"\^FD(0+)([1-3])\d?\^FS", RegexOptions.Compiled);
-            MatchCollection idOrdinalMatches = idOrdinalRemplate.Matches(RawZpl);
+            Regex idOrdinalPattern = new Regex(@"\^FD(0+)([1-3])\d?\^FS", RegexOptions.Compiled);
+            MatchCollection idOrdinalMatches = idOrdinalPattern.Matches(RawZpl);
             if (idOrdinalMatches.Count > 0)
             {
                 // Separator is empty because prefix and digit are adjacent: "^FD002^FS" matches
@@ -74,7 +74,7 @@ namespace ELBELIA.Melbevo.Attachments
 
         #region Private Methods and Data
 
-        private async Task<string> ReplaceMatchingText(MatchCollection matches, DataPosition dataPosition, IdentifierConfiguration identifiers, string seperator, string formattedZpl)
+        private async Task<string> ReplaceMatchingText(MatchCollection matches, DataPosition dataPosition, IdentifierConfiguration identifiers, string separator, string formattedZpl)
         {
             // Range and Row identify the plot whose data fills the label.
             PlotKey plotKey = new PlotKey(dataPosition.Range, dataPosition.Row);
@@ -131,17 +131,17 @@ namespace ELBELIA.Melbevo.Attachments
                             }
                             break;
                         case "ID":
-                            string name1 = melbevoFieldName;
+                            string identifierName = melbevoFieldName;
                             // A '+' marks a decorated name; the '+' and surrounding punctuation
                             // are stripped, so "+id1/" becomes "id1". Without a '+', no trimming
                             // is done.
-                            if(name1.Contains("+"))
+                            if(identifierName.Contains("+"))
                             {
-                                name1 = name1.Replace("+", string.Empty);
-                                name1 = name1.Trim(new char[] { ' ', '/', '\\', '*', '$', '#', '@', '!', '*' });
+                                identifierName = identifierName.Replace("+", string.Empty);
+                                identifierName = identifierName.Trim(new char[] { ' ', '/', '\\', '*', '$', '#', '@', '!', '*' });
                             }
-                            name1 = name1.ToLower();
-                            switch (name1)
+                            identifierName = identifierName.ToLower();
+                            switch (identifierName)
                             {
                                 case "id1":
                                     replacement = dataPosition.Id1;
@@ -173,7 +173,7 @@ namespace ELBELIA.Melbevo.Attachments
                                     // Identifiers other than the fixed names are looked up by name
                                     // for this plot, compared case-insensitively, with "" as the
                                     // fallback text.
-                                    replacement = await _dataConsumer.Extractor.GetIdentifierValue(new IdentifierDataKey(name1, new PlotKey(dataPosition.Range, dataPosition.Row)), StringFilterComparison.CaseInsensitive, "");
+                                    replacement = await _dataConsumer.Extractor.GetIdentifierValue(new IdentifierDataKey(identifierName, new PlotKey(dataPosition.Range, dataPosition.Row)), StringFilterComparison.CaseInsensitive, "");
                                     break;
                             }
                             break;
@@ -206,7 +206,7 @@ namespace ELBELIA.Melbevo.Attachments
                     // Replaces the prefix+separator+name text only inside the matched ^FD field,
                     // so identical text elsewhere in the label stays; an unknown prefix or field
                     // still erases it.
-                    formattedZpl = formattedZpl.Replace(match.Value, match.Value.Replace(prefix + seperator + name, replacement));
+                    formattedZpl = formattedZpl.Replace(match.Value, match.Value.Replace(prefix + separator + name, replacement));
                 }
             }
             return formattedZpl;
