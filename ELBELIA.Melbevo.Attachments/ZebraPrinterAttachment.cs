@@ -533,10 +533,10 @@ namespace ELBELIA.Melbevo.Attachments
                 var filename = Path.GetFileName(file);
                 if (!string.IsNullOrEmpty(filename))
                 {
-                    var filedir = Path.Combine(_configuration.ConfigurationRoot, ZpaLabelsFolderName, filename);
-                    if (!File.Exists(filedir))
+                    var copyPath = Path.Combine(_configuration.ConfigurationRoot, ZpaLabelsFolderName, filename);
+                    if (!File.Exists(copyPath))
                     {
-                        File.Copy(file, filedir, false);
+                        File.Copy(file, copyPath, false);
                     }
                 }
             }
@@ -582,8 +582,8 @@ namespace ELBELIA.Melbevo.Attachments
                     // With no file in either location, defaults are written into the plugin
                     // Settings folder so that GetOrCreateConfigPath finds and copies it on the
                     // next start.
-                    var path0 = path.Combine(_configuration.PluginRoot, SettingsDirName, SettingsFileName);
-                    ZebraPrinterSettings.Manager.Serialize(path0, ZebraPrinterSettings.Defaults);
+                    var defaultSettingsPath = path.Combine(_configuration.PluginRoot, SettingsDirName, SettingsFileName);
+                    ZebraPrinterSettings.Manager.Serialize(defaultSettingsPath, ZebraPrinterSettings.Defaults);
                     ZebraPrinterSettings.Defaults.LoadAllSettings(this);
                 }
                 else
@@ -624,9 +624,7 @@ namespace ELBELIA.Melbevo.Attachments
 
         private void PrintLabel(ThermalLabel formattedLabel, int copies = 1)
         {
-            // Non-short-circuit '&': both sides are evaluated, but since they are plain null
-            // checks the result is the same as with '&&'.
-            if ((_printer != null) & (formattedLabel != null))
+            if (_printer != null && formattedLabel != null)
                 try
                 {
                     _printer.Print(formattedLabel, copies);
