@@ -20,7 +20,7 @@ namespace ELBELIA.Melbevo.Attachments
     /// </summary>
     public class ZebraPrinterAttachmentCreator : IPluginCreator
     {
-        private ZebraPrinterAttachment _printer;
+        private ZebraPrinterAttachment _attachment;
         private IAsyncDispatcher _dispatcher;
 
         public Task<IEnableable> CreatePlugin(PluginConfiguration configuration, IServiceProvider serviceProvider)
@@ -30,21 +30,21 @@ namespace ELBELIA.Melbevo.Attachments
 
             // Repeated calls keep the first instance, so a later configuration is ignored after
             // the first call.
-            if (this._printer == null)
+            if (this._attachment == null)
             {
-                this._printer = new ZebraPrinterAttachment(configuration, serviceProvider, loggerFactory);
+                this._attachment = new ZebraPrinterAttachment(configuration, serviceProvider, loggerFactory);
             }                     
 
-            return Task.FromResult((IEnableable)this._printer);
+            return Task.FromResult((IEnableable)this._attachment);
         }
 
         public async Task DestroyPlugin()
         {
-            if (this._printer != null)
+            if (this._attachment != null)
             {                
                 // Releases the attachment and forgets it, so a later CreatePlugin makes a new one.
-                await this._printer.TryDisposeAsync();
-                this._printer = null;
+                await this._attachment.TryDisposeAsync();
+                this._attachment = null;
             }
         }
 
@@ -52,11 +52,11 @@ namespace ELBELIA.Melbevo.Attachments
         {
             // Relies on CreatePlugin having run first; with a null attachment the panel provider
             // constructor throws.
-            serviceRegistrar.RegisterService<ISettingPanelProvider>(new ZebraPrinterSettingPanelProvider(this._printer, this._dispatcher));
-            serviceRegistrar.RegisterService<IDiagnosticsProvider>(this._printer);
-            serviceRegistrar.RegisterService<IMapDataConsumer>(this._printer);
-            serviceRegistrar.RegisterService<ICollectionAware>(this._printer);
-            serviceRegistrar.RegisterService<IKeyHandler>(this._printer);
+            serviceRegistrar.RegisterService<ISettingPanelProvider>(new ZebraPrinterSettingPanelProvider(this._attachment, this._dispatcher));
+            serviceRegistrar.RegisterService<IDiagnosticsProvider>(this._attachment);
+            serviceRegistrar.RegisterService<IMapDataConsumer>(this._attachment);
+            serviceRegistrar.RegisterService<ICollectionAware>(this._attachment);
+            serviceRegistrar.RegisterService<IKeyHandler>(this._attachment);
         }
 
         public ImmutableDictionary<string, object> ConfigurationData => null;
