@@ -112,8 +112,7 @@ namespace ELBELIA.Melbevo.Attachments
                 XmlSerializer serializer = new XmlSerializer(typeof(ZebraPrinterSettings));
 
                 // Call the Deserialize method to restore the configuration settings stored in the XML file.
-                ZebraPrinterSettings settings = (ZebraPrinterSettings)serializer.Deserialize(reader);
-                return settings;
+                return (ZebraPrinterSettings)serializer.Deserialize(reader);
             }
         }
 

@@ -17,9 +17,8 @@ namespace SELVEREN.Printing
 		/// </summary>
 		public override int? GetValueAsInt(object value)
 		{
-			if (value is CommunicationType)
+			if (value is CommunicationType commType)
 			{
-				var commType = (CommunicationType)value;
 				return (int)commType;
 			}
 			return 0;

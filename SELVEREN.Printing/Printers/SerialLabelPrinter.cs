@@ -131,12 +131,11 @@ namespace SELVEREN.Printing.Printers
 
 				try
 				{
-					var response = _serialPort.ReadLine();
-					actualResponse = response;
+					actualResponse = _serialPort.ReadLine();
 
 					// A null expectedResponse makes Contains throw ArgumentNullException; this is
 					// not caught here.
-					if (response.Contains(expectedResponse))
+					if (actualResponse.Contains(expectedResponse))
 					{
 						return true;
 					}

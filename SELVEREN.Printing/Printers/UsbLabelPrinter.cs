@@ -104,9 +104,7 @@ namespace SELVEREN.Printing.Printers
 
 			var queues = server.GetPrintQueues(new[] {EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections});
 
-			var result = queues.FirstOrDefault(printQueue => printQueue.Name.Contains(printerName));
-
-			return result;
+			return queues.FirstOrDefault(printQueue => printQueue.Name.Contains(printerName));
 		}
 	}
 }
