@@ -23,7 +23,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
-using ZebraPrinterSettings = ELBELIA.Melbevo.Attachments.ZebraPrinterSettings;
 
 #pragma warning disable S2933 // Fields that are only assigned in the constructor should be "readonly"
 
