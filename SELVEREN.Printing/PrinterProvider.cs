@@ -18,7 +18,7 @@ namespace SELVEREN.Printing
 	{
 		public IList<string> InstalledPrinters()
 		{
-			return ToSortedStringArray(System.Drawing.Printing.PrinterSettings.InstalledPrinters);
+			return ToSortedStringList(System.Drawing.Printing.PrinterSettings.InstalledPrinters);
 		}
 
 		public IThermalPrinter GetPrinter(string printerName)
@@ -79,7 +79,7 @@ namespace SELVEREN.Printing
 		/// Ordinal sort keeps the order stable across cultures; for example "Zebra" comes before
 		/// "abc".
 		/// </summary>
-		private IList<string> ToSortedStringArray(IEnumerable printers)
+		private IList<string> ToSortedStringList(IEnumerable printers)
 		{
 			var result = printers.Cast<string>().ToList();
 
